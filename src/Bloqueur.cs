@@ -4,7 +4,7 @@ namespace SuppressionFacile;
 public sealed record Bloqueur(int Pid, string Nom, string Service, int Type)
 {
     public bool Critique => Type == 1000;
-    public bool Explorateur => Type == 5;
+    public bool Explorateur => Type == 4;
 
     /// <summary>
     /// With an empty Service only the name is shown.

@@ -59,7 +59,7 @@ public class FenetrePrincipale : Form
     private Bouton btGros;
 
     private string dossierDoublons = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-    private string dossierGros = Path.GetPathRoot(Environment.SystemDirectory)!;
+    private string dossierGros = Path.GetPathRoot(Environment.SystemDirectory + "/")!;
 
     public FenetrePrincipale(Demande demande)
     {
@@ -111,7 +111,7 @@ public class FenetrePrincipale : Form
         // or the message filter can be changed.
         Theme.BarreTitreSombre(Handle);
         // Autorise la relance en administrateur à nous envoyer la ligne de commande.
-        ChangeWindowMessageFilterEx(Handle, WM_COPYDATA, MSGFLT_ALLOW, nint.Zero);
+        ChangeWindowMessageFilterEx(Handle, WM_COPYDATA, MSGFLT_ALLOW, IntPtr.Zero);
     }
 
     protected override void WndProc(ref Message m)
@@ -123,14 +123,14 @@ public class FenetrePrincipale : Form
         {
             var data = Marshal.PtrToStructure<Envoi.COPYDATASTRUCT>(m.LParam);
             // Messages with another identifier, or with no data, go to the base handler unchanged.
-            if (data.dwData == IdEnvoi && data.cbData > 0)
+            if (data.dwData == (IntPtr)IdEnvoi && data.cbData > 0)
             {
                 var octets = new byte[data.cbData];
                 Marshal.Copy(data.lpData, octets, 0, data.cbData);
                 var demande = Demande.DepuisTexte(Encoding.UTF8.GetString(octets));
                 BeginInvoke(new Action(() => Recevoir(demande)));
                 // A non-zero result tells the sender that the message was handled.
-                m.Result = 1;
+                m.Result = (IntPtr)1;
                 return;
             }
         }
@@ -388,8 +388,8 @@ public class FenetrePrincipale : Form
             // The dark theme is applied again whenever the handle is created, because a new handle
             // loses the theme set on the old one.
             SetWindowTheme(lv.Handle, "DarkMode_Explorer", null);
-            var entete = SendMessage(lv.Handle, LVM_GETHEADER, nint.Zero, nint.Zero);
-            if (entete != nint.Zero) SetWindowTheme(entete, "DarkMode_ItemsView", null);
+            var entete = SendMessage(lv.Handle, LVM_GETHEADER, IntPtr.Zero, IntPtr.Zero);
+            if (entete != IntPtr.Zero) SetWindowTheme(entete, "DarkMode_ItemsView", null);
         };
         // Une colonne qui suit la largeur de la liste.
         lv.Resize += (_, _) =>
@@ -462,8 +462,8 @@ public class FenetrePrincipale : Form
 
     private string? ChoisirDossier(string titre, string? depart = null)
     {
-        using var dlg = new FolderBrowserDialog { Description = titre, UseDescriptionForTitle = true };
-        dlg.InitialDirectory = depart ?? "";
+        using var dlg = new FolderBrowserDialog { Description = titre };
+        dlg.SelectedPath = depart ?? "";
         return dlg.ShowDialog(this) == DialogResult.OK ? dlg.SelectedPath : null;
     }
 

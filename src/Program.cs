@@ -38,7 +38,7 @@ static class Envoi
                 try
                 {
                     Marshal.Copy(octets, 0, tampon, octets.Length);
-                    var cds = new COPYDATASTRUCT { dwData = Signature, cbData = octets.Length, lpData = tampon };
+                    var cds = new COPYDATASTRUCT { dwData = (IntPtr)Signature, cbData = octets.Length, lpData = tampon };
                     // SendMessage waits until the message is handled, so the buffer is only freed
                     // after the first copy has copied it.
                     SendMessage(fenetre, WM_COPYDATA, IntPtr.Zero, ref cds);
