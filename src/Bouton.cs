@@ -15,7 +15,7 @@ public class Bouton : Button
         AutoSize = true;
         AutoSizeMode = AutoSizeMode.GrowAndShrink;
         Padding = new Padding(Theme.S(12), Theme.S(6), Theme.S(12), Theme.S(6));
-        Margin = new Padding(0, 0, Theme.S(8), 0);
+        Margin = new Padding(0, 0, Theme.S(8), Theme.S(8));
         FlatAppearance.BorderSize = principal ? 0 : 1;
         FlatAppearance.BorderColor = Theme.Bordure;
         FlatAppearance.MouseOverBackColor = principal ? ControlPaint.Light(Theme.Accent, 0.2f) : Theme.Bordure;

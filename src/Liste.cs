@@ -29,7 +29,8 @@ public class Liste : FlowLayoutPanel
     public void Ajuster()
     {
         SuspendLayout();
-        int largeur = ClientSize.Width - Padding.Horizontal;
+        // La place de la barre de défilement est toujours laissée : la largeur ne change pas quand elle apparaît.
+        int largeur = ClientSize.Width - Padding.Horizontal - SystemInformation.VerticalScrollBarWidth;
         // Les éléments qui se dimensionnent seuls (les rangées de boutons) gardent leur largeur.
         foreach (Control c in Controls)
             if (!c.AutoSize) c.Width = Math.Max(0, largeur - c.Margin.Horizontal);
