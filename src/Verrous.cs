@@ -69,10 +69,10 @@ static class Verrous
                 {
                     using var processus = Process.GetProcessById(b.Pid);
                     // D'abord poliment, comme un clic sur la croix; de force s'il ne répond pas.
-                    if (!processus.CloseMainWindow() || !processus.WaitForExit(3000))
+                    if (!processus.CloseMainWindow() || !Parti(processus, 3000))
                     {
                         processus.Kill();
-                        if (!processus.WaitForExit(10000)) { refus.Add($"{b} : ne se ferme pas"); continue; }
+                        if (!Parti(processus, 10000)) { refus.Add($"{b} : ne se ferme pas"); continue; }
                     }
                 }
                 explorateur |= b.Explorateur;
@@ -84,6 +84,19 @@ static class Verrous
         // Sans l'Explorateur, plus de bureau ni de barre des tâches : on le relance.
         if (explorateur) Process.Start("explorer.exe");
         return refus;
+    }
+
+    /// <summary>Attend au plus "delai" millisecondes que le processus soit parti. WaitForExit est redemandé à intervalles : pour un processus
+    /// qui n'est pas son enfant, Mono répond tout de suite au lieu d'attendre.</summary>
+    private static bool Parti(Process processus, int delai)
+    {
+        var fin = DateTime.UtcNow.AddMilliseconds(delai);
+        while (!processus.WaitForExit(100))
+        {
+            if (DateTime.UtcNow > fin) return false;
+            Thread.Sleep(100);
+        }
+        return true;
     }
 
     /// <summary>Null si on peut supprimer ce chemin, sinon la phrase qui dit pourquoi il ne faut pas.</summary>
