@@ -6,6 +6,7 @@ namespace SuppressionFacile;
 static class Broyeur
 {
     private const int Bloc = 1 << 20;
+    private const int ERROR_HANDLE_DISK_FULL = 39, ERROR_DISK_FULL = 112;
 
     /// <summary>La taille d'un fichier, ou le total des fichiers d'un dossier.</summary>
     public static long Taille(string chemin)
@@ -69,13 +70,12 @@ static class Broyeur
     /// <summary>Remplit le disque dont "racine" est la racine avec un fichier de remplissage, jusqu'à ce qu'il soit plein, puis le supprime : les restes des fichiers supprimés sont écrasés. Retourne le nombre d'octets écrits; "progression" reçoit le pourcentage de la place libre du départ.</summary>
     public static long EffacerEspaceLibre(string racine, Action<int> progression, CancellationToken ct)
     {
-        var disque = new DriveInfo(racine);
-        long libre = Math.Max(1, disque.AvailableFreeSpace);
+        long libre = Math.Max(1, new DriveInfo(racine).AvailableFreeSpace);
         string remplissage = Path.Combine(racine, "SuppressionFacile-" + Path.GetRandomFileName() + ".tmp");
         var tampon = new byte[Bloc];
         using (var hasard = RandomNumberGenerator.Create()) hasard.GetBytes(tampon);
         long ecrit = 0;
-        int pourcent = -1;
+        int pourcent = -1, taille = Bloc;
         try
         {
             // Sans tampon (taille 1) : un bloc refusé faute de place n'est pas réécrit à la fermeture.
@@ -83,12 +83,14 @@ static class Broyeur
             while (true)
             {
                 ct.ThrowIfCancellationRequested();
-                int n = (int)Math.Min(Bloc, disque.AvailableFreeSpace);
-                if (n <= 0) break;
-                try { flux.Write(tampon, 0, n); }
-                // Plein avant ce que le disque annonçait (la place que prennent les informations du fichier lui-même).
-                catch (IOException) when (disque.AvailableFreeSpace < Bloc) { break; }
-                ecrit += n;
+                try { flux.Write(tampon, 0, taille); }
+                // Plein : on continue avec des blocs de plus en plus petits, pour écraser jusqu'aux derniers Ko.
+                catch (IOException e) when ((e.HResult & 0xFFFF) is ERROR_HANDLE_DISK_FULL or ERROR_DISK_FULL)
+                {
+                    if ((taille /= 2) < 4096) break;
+                    continue;
+                }
+                ecrit += taille;
                 int p = (int)Math.Min(100, ecrit * 100 / libre);
                 if (p != pourcent) progression(pourcent = p);
             }
