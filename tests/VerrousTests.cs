@@ -60,16 +60,16 @@ public class VerrousTests
     public void AuDemarrage_d_un_dossier_programme_ses_fichiers_puis_ses_dossiers_du_plus_profond_au_dossier()
     {
         using var d = new DossierEssai();
-        string dossier = Path.Combine(d.Chemin, "d"), sous = Path.Combine(dossier, "s");
-        string f1 = d.Fichier("d/s/f1", [1]), f2 = d.Fichier("d/f2", [2]);
+        string dossier = Path.Combine(d.Chemin, "d"), sous = Path.Combine(dossier, "s"), profond = Path.Combine(sous, "t");
+        string f1 = d.Fichier("d/s/t/f1", [1]), f2 = d.Fichier("d/f2", [2]);
 
         Verrous.AuDemarrage(dossier);
 
         var prevus = File.ReadAllLines(Path.Combine(DossierEssai.Donnees, "SuppressionFacile", "supprimer-au-demarrage.txt"))
             .Where(l => l.StartsWith(d.Chemin)).ToList();
-        Assert.Equal(4, prevus.Count);
+        Assert.Equal(5, prevus.Count);
         Assert.Equal([f1, f2], prevus.Take(2).OrderBy(l => l.Length).Reverse());
-        Assert.Equal([sous, dossier], prevus.Skip(2));
+        Assert.Equal([profond, sous, dossier], prevus.Skip(2));
     }
 
     [Fact]
