@@ -38,7 +38,6 @@ static class MenuContextuel
                 }
                 using var cle = Registry.CurrentUser.CreateSubKey(Cle(type, entree));
                 cle.SetValue("", libelle);
-                cle.SetValue("Icon", Application.ExecutablePath);
                 using var commande = cle.CreateSubKey("command");
                 commande.SetValue("", $"\"{Application.ExecutablePath}\" {option} \"%1\"");
             }

@@ -155,7 +155,18 @@ static class Verrous
     /// <summary>Donne le fichier ou le dossier (et tout son contenu) aux administrateurs, avec tous les droits, comme takeown et icacls.</summary>
     public static void PrendrePossession(string chemin)
     {
-        var admins = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
+        // Le droit de prendre possession de ce qui appartient à un autre : un administrateur l'a, mais éteint.
+        using (var moi = WindowsIdentity.GetCurrent())
+        {
+            var privilege = new TOKEN_PRIVILEGES { PrivilegeCount = 1, Luid = SE_TAKE_OWNERSHIP_PRIVILEGE, Attributes = SE_PRIVILEGE_ENABLED };
+            if (!AdjustTokenPrivileges(moi.Token, false, ref privilege, 0, IntPtr.Zero, IntPtr.Zero))
+                throw new Win32Exception(Marshal.GetLastWin32Error());
+        }
+        Posseder(chemin, new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null));
+    }
+
+    private static void Posseder(string chemin, SecurityIdentifier admins)
+    {
         var regle = new FileSystemAccessRule(admins, FileSystemRights.FullControl, AccessControlType.Allow);
         if (File.Exists(chemin))
         {
@@ -173,7 +184,7 @@ static class Verrous
         droitsDossier.AddAccessRule(regle);
         dossier.SetAccessControl(droitsDossier);
         foreach (var element in dossier.EnumerateFileSystemInfos())
-            if ((element.Attributes & FileAttributes.ReparsePoint) == 0) PrendrePossession(element.FullName);
+            if ((element.Attributes & FileAttributes.ReparsePoint) == 0) Posseder(element.FullName, admins);
     }
 
     /// <summary>Fait supprimer par Windows au prochain démarrage, avant que les programmes s'ouvrent : les fichiers d'un dossier, puis ses dossiers, les plus profonds d'abord.</summary>
@@ -244,6 +255,20 @@ static class Verrous
 
     [DllImport("rstrtmgr.dll")]
     private static extern int RmEndSession(uint session);
+
+    private const long SE_TAKE_OWNERSHIP_PRIVILEGE = 9;
+    private const int SE_PRIVILEGE_ENABLED = 2;
+
+    [StructLayout(LayoutKind.Sequential, Pack = 4)]
+    private struct TOKEN_PRIVILEGES
+    {
+        public int PrivilegeCount;
+        public long Luid;
+        public int Attributes;
+    }
+
+    [DllImport("advapi32.dll", SetLastError = true)]
+    private static extern bool AdjustTokenPrivileges(IntPtr jeton, bool toutEteindre, ref TOKEN_PRIVILEGES nouveaux, int taille, IntPtr anciens, IntPtr tailleAnciens);
 
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
     private static extern bool MoveFileEx(string source, string? destination, int options);

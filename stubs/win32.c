@@ -1,7 +1,7 @@
-/* Stand-in for the Windows DLLs (user32, uxtheme, dwmapi, rstrtmgr, kernel32,
+/* Stand-in for the Windows DLLs (user32, uxtheme, dwmapi, advapi32, rstrtmgr, kernel32,
  * shell32) called by Suppression Facile, for running it under Mono on Linux.
  * Build: gcc -shared -fPIC -O2 -o libX.so win32.c, then copy it as libuser32.so,
- * libuxtheme.so, libdwmapi.so, librstrtmgr.so, libkernel32.so, libshell32.so.
+ * libuxtheme.so, libdwmapi.so, libadvapi32.so, librstrtmgr.so, libkernel32.so, libshell32.so.
  * Strings are UTF-16 (CharSet.Unicode). Each function is also exported with a W suffix. */
 #define _GNU_SOURCE
 #include <dirent.h>
@@ -100,7 +100,7 @@ static int make_dirs(const char *path)
     }
 }
 
-/* ---- user32, uxtheme, dwmapi: success, nothing done ---- */
+/* ---- user32, uxtheme, dwmapi, advapi32: success, nothing done ---- */
 
 int ChangeWindowMessageFilterEx(void *hwnd, int msg, int action, void *info)
 { (void)hwnd; (void)msg; (void)action; (void)info; return 1; }
@@ -112,12 +112,15 @@ int SetWindowTheme(void *hwnd, const uint16_t *app, const uint16_t *id)
 { (void)hwnd; (void)app; (void)id; return 0; }
 int DwmSetWindowAttribute(void *hwnd, int attr, const void *value, int size)
 { (void)hwnd; (void)attr; (void)value; (void)size; return 0; }
+int AdjustTokenPrivileges(void *token, int disableAll, const void *state, uint32_t len, void *prev, void *prevLen)
+{ (void)token; (void)disableAll; (void)state; (void)len; (void)prev; (void)prevLen; return 1; }
 ALIAS_W(ChangeWindowMessageFilterEx)
 ALIAS_W(SetForegroundWindow)
 ALIAS_W(AllowSetForegroundWindow)
 ALIAS_W(SendMessage)
 ALIAS_W(SetWindowTheme)
 ALIAS_W(DwmSetWindowAttribute)
+ALIAS_W(AdjustTokenPrivileges)
 
 /* ---- rstrtmgr: Restart Manager, answered from /proc ---- */
 
