@@ -68,8 +68,9 @@ static class Verrous
                 else
                 {
                     using var processus = Process.GetProcessById(b.Pid);
-                    // D'abord poliment, comme un clic sur la croix; de force s'il ne répond pas.
-                    if (!processus.CloseMainWindow() || !Parti(processus, 3000))
+                    // D'abord poliment, comme un clic sur la croix; de force s'il ne répond pas. L'Explorateur, lui, est
+                    // arrêté de force : fermer sa fenêtre principale (la barre des tâches) proposerait d'éteindre le PC.
+                    if (b.Explorateur || !processus.CloseMainWindow() || !Parti(processus, 3000))
                     {
                         processus.Kill();
                         if (!Parti(processus, 10000)) { refus.Add($"{b} : ne se ferme pas"); continue; }
