@@ -19,7 +19,6 @@ public class Jauge : Control
 
     protected override void OnPaint(PaintEventArgs e)
     {
-        e.Graphics.Clear(BackColor);
         using var fond = new SolidBrush(Theme.Carte);
         e.Graphics.FillRectangle(fond, 0, 0, Width, Height);
         using var rempli = new SolidBrush(Theme.Vert);
