@@ -141,10 +141,11 @@ static class Verrous
     {
         if (Directory.Exists(chemin))
         {
-            foreach (var element in new DirectoryInfo(chemin).EnumerateFileSystemInfos("*", Options))
+            var dossier = new DirectoryInfo(chemin);
+            foreach (var element in dossier.EnumerateFileSystemInfos("*", Options))
                 if ((element.Attributes & FileAttributes.ReadOnly) != 0) element.Attributes &= ~FileAttributes.ReadOnly;
-            new DirectoryInfo(chemin).Attributes = FileAttributes.Directory;
-            Directory.Delete(chemin, true);
+            dossier.Attributes = FileAttributes.Directory;
+            dossier.Delete(true);
         }
         else
         {
