@@ -421,7 +421,7 @@ int SHFileOperation(SHFILEOPSTRUCTW *op)
     return err;
 }
 
-static int64_t rb_size, rb_items;
+static __thread int64_t rb_size, rb_items; /* one count per calling thread */
 
 static int count_entry(const char *path, const struct stat *st, int type, struct FTW *ftw)
 {
