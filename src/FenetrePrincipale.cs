@@ -892,8 +892,8 @@ public class FenetrePrincipale : Form
     {
         if (annulation != null || cbDisques.SelectedItem is not string choix) return;
         // The combo text starts with the drive name, for example "C: Data (12 Go libres)". The
-        // first two characters give "C:", and the backslash is added to make the root "C:\".
-        var racine = choix[..2] + "\\";
+        // first two characters give "C:", and GetPathRoot makes the root "C:\" ("/" under Mono).
+        var racine = Path.GetPathRoot(choix[..2] + Path.DirectorySeparatorChar)!;
         if (Question($"Écraser toute la place libre du disque {choix[..2]} ?\n\nTes fichiers ne sont pas touchés. " +
             "Le disque va se remplir pendant un moment, puis la place revient. Évite de télécharger ou " +
             "d'enregistrer de gros fichiers pendant ce temps.", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
