@@ -9,14 +9,16 @@ public sealed class Demande
     public string? Page;
     public string Mode = "bloque";
     public List<string> Chemins = new();
+    /// <summary>Les chemins donnés sous l'autre mode, comme la liste à débloquer qu'une relance en administrateur passe avant la liste à broyer.</summary>
+    public List<string> Autres = new();
 
     public static Demande Lire(IEnumerable<string> args)
     {
         var demande = new Demande();
         foreach (string a in args)
         {
-            if (a.Equals("/bloque", StringComparison.OrdinalIgnoreCase)) demande.Mode = "bloque";
-            else if (a.Equals("/broyer", StringComparison.OrdinalIgnoreCase)) demande.Mode = "broyer";
+            if (a.Equals("/bloque", StringComparison.OrdinalIgnoreCase)) demande.Passer("bloque");
+            else if (a.Equals("/broyer", StringComparison.OrdinalIgnoreCase)) demande.Passer("broyer");
             else if (a.Equals("/admin", StringComparison.OrdinalIgnoreCase)) demande.Admin = true;
             else if (a.StartsWith("/page:", StringComparison.OrdinalIgnoreCase)) demande.Page = a.Substring(6);
             else if (a.StartsWith("/liste:", StringComparison.OrdinalIgnoreCase))
@@ -34,6 +36,13 @@ public sealed class Demande
             else if (!a.StartsWith('/')) demande.Chemins.Add(a.Trim('"'));
         }
         return demande;
+    }
+
+    /// <summary>Change de mode : les chemins déjà donnés gardent le leur, et ceux du nouveau mode reviennent dans Chemins.</summary>
+    private void Passer(string mode)
+    {
+        if (mode != Mode) (Chemins, Autres) = (Autres, Chemins);
+        Mode = mode;
     }
 
     /// <summary>
@@ -96,6 +105,7 @@ static class Program
     /// <summary>Relance le programme en administrateur (une seule demande UAC). Les chemins passent par des fichiers temporaires plutôt que par la ligne de commande, dont la longueur est limitée.</summary>
     public static bool RelancerEnAdmin(string page, IEnumerable<string> bloques, IEnumerable<string> broyer)
     {
+        var fichiers = new List<string>();
         try
         {
             var args = new System.Text.StringBuilder("/admin /page:" + page);
@@ -107,15 +117,16 @@ static class Program
                 // reading.
                 string f = Path.Combine(Path.GetTempPath(), $"SuppressionFacile-{mode}-{System.Guid.NewGuid():N}.txt");
                 File.WriteAllLines(f, v); // en UTF-8, relu pareil
+                fichiers.Add(f);
                 args.Append($" /{mode} \"/liste:{f}\"");
             }
             Liste("bloque", bloques);
             Liste("broyer", broyer);
             // "runas" with shell execute triggers the UAC prompt. Refusing it throws, which gives
-            // false.
+            // false after deleting the list files that no copy will read.
             Process.Start(new ProcessStartInfo(Environment.ProcessPath!, args.ToString()) { UseShellExecute = true, Verb = "runas" });
             return true;
         }
-        catch { return false; }
+        catch { fichiers.ForEach(File.Delete); return false; }
     }
 }

@@ -142,11 +142,12 @@ public class FenetrePrincipale : Form
     {
         // A request that carries paths decides the page from its mode, and any page name it holds
         // is ignored. Only "broyer" goes to the shredder list, and every other mode goes to the
-        // blocked-files list.
-        if (demande.Chemins.Count > 0)
+        // blocked-files list. Paths given under the other mode go to the other list.
+        if (demande.Chemins.Count + demande.Autres.Count > 0)
         {
             var broyer = demande.Mode == "broyer";
             Ajouter(broyer ? lvBroyer : lvBloques, demande.Chemins, broyer);
+            Ajouter(broyer ? lvBloques : lvBroyer, demande.Autres, !broyer);
             Afficher(broyer ? "broyer" : "bloques");
         }
         else if (demande.Page != null)
@@ -311,8 +312,8 @@ public class FenetrePrincipale : Form
         foreach (var (nom, controle) in pages) controle.Visible = nom == page;
 
         // The cleanup page starts a scan by itself only the first time it is opened, when no
-        // category has a size yet, and only if no other job is running.
-        if (page == "nettoyage" && categories.All(c => c.Taille == null) && annulation == null)
+        // category has a size yet, and only if no scan (its button is off) or other job is running.
+        if (page == "nettoyage" && categories.All(c => c.Taille == null) && annulation == null && btAnalyser.Enabled)
             Analyser();
     }
 
@@ -924,8 +925,10 @@ public class FenetrePrincipale : Form
         }
         catch (UnauthorizedAccessException)
         {
-            // Access denied turns into a relaunch offer instead of an error message.
+            // Access denied turns into a relaunch offer instead of an error message. The job is
+            // over, so its token is cleared first, or PasserAdmin would refuse to relaunch.
             etatBroyer.Text = "";
+            annulation = null;
             ProposerAdmin($"Windows refuse d'écrire sur {choix[..2]} sans les droits d'administrateur.");
         }
         catch (Exception e) { etatBroyer.ForeColor = Theme.Accent; etatBroyer.Text = "Erreur : " + e.Message; }

@@ -12,7 +12,8 @@ public class DemandeTests
         Assert.True(d.Admin);
         Assert.Equal("Doublons", d.Page);
         Assert.Equal("broyer", d.Mode);
-        Assert.Equal(["C:\\a b\\c.txt", "d.txt"], d.Chemins);
+        Assert.Equal(["d.txt"], d.Chemins);
+        Assert.Equal(["C:\\a b\\c.txt"], d.Autres);
         Assert.Equal("bloque", Demande.Lire(["/broyer", "/BLOQUE"]).Mode);
     }
 
