@@ -10,7 +10,6 @@ public class FenetrePrincipale : Form
     private const int WM_COPYDATA = 0x004A;
     private const int MSGFLT_ALLOW = 1;
     private const int LVM_GETHEADER = 0x101F;
-    private const int IdEnvoi = 21318;
 
     [DllImport("user32.dll")]
     private static extern bool ChangeWindowMessageFilterEx(nint hWnd, int msg, int action, nint info);
@@ -123,7 +122,7 @@ public class FenetrePrincipale : Form
         {
             var data = Marshal.PtrToStructure<Envoi.COPYDATASTRUCT>(m.LParam);
             // Messages with another identifier, or with no data, go to the base handler unchanged.
-            if (data.dwData == (IntPtr)IdEnvoi && data.cbData > 0)
+            if (data.dwData == (IntPtr)Envoi.Signature && data.cbData > 0)
             {
                 var octets = new byte[data.cbData];
                 Marshal.Copy(data.lpData, octets, 0, data.cbData);
