@@ -246,9 +246,7 @@ public class FenetrePrincipale : Form
             bouton.FlatAppearance.BorderSize = 0;
             bouton.FlatAppearance.MouseOverBackColor = Theme.Carte;
             bouton.FlatAppearance.MouseDownBackColor = Theme.CarteSurvol;
-            // This copy keeps the page name fixed for this button's click handler.
-            var destination = page;
-            bouton.Click += (_, _) => Afficher(destination);
+            bouton.Click += (_, _) => Afficher(page);
             barreGauche.Controls.Add(bouton);
             nav.Add((bouton, page));
             y += Theme.S(48);
@@ -1041,8 +1039,7 @@ public class FenetrePrincipale : Form
             {
                 etatNettoyage.ForeColor = Theme.TexteDoux;
                 etatNettoyage.Text = "Nettoyage : " + c.Nom + "…";
-                var avant = libere;
-                libere = avant + await Task.Run(() =>
+                libere += await Task.Run(() =>
                 {
                     // A failing category counts as 0 bytes freed, and the others still run.
                     // Cancellation is passed on and ends the loop.
