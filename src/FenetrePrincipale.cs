@@ -412,12 +412,12 @@ public class FenetrePrincipale : Form
         // Windows paths behave. This means "c:\a.txt" and "C:\A.TXT" count as one entry.
         var dejaLa = new HashSet<string>(Chemins(lv), StringComparer.OrdinalIgnoreCase);
         lv.BeginUpdate();
-        foreach (var micro in chemins)
+        foreach (var brut in chemins)
         {
             string chemin;
             // A path that GetFullPath rejects is skipped quietly. The remaining paths are still
             // added.
-            try { chemin = Path.GetFullPath(micro); } catch { continue; }
+            try { chemin = Path.GetFullPath(brut); } catch { continue; }
             if (!dejaLa.Add(chemin)) continue;
             var estDossier = Directory.Exists(chemin);
             // The trailing backslash is trimmed so a folder like "D:\Photos\" still shows a name.

@@ -18,8 +18,8 @@ static class Nettoyage
             {
                 Nom = "Corbeille",
                 Description = "Les fichiers que tu as déjà mis à la corbeille.",
-                TailleSpeciale = () => Corbeille.Taille().Item1,
-                NettoyageSpecial = () => { long t = Corbeille.Taille().Item1; Corbeille.Vider(); return t; }
+                TailleSpeciale = () => Corbeille.Taille().Octets,
+                NettoyageSpecial = () => { long t = Corbeille.Taille().Octets; Corbeille.Vider(); return t; }
             },
             new()
             {
